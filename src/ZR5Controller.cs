@@ -343,7 +343,7 @@ namespace LormeDor.iiko.Front.HT
             Send("{\"commands\": [{\"cmd\": \"set_out\", \"out\": \"snd\", \"value\": 0}]}");
         }
 
-        private void Pass()
+        public void Pass()
         {
             // Runs on the thread pool because Beep blocks. The lock gets value 0, then the beep,
             // then value 1.
@@ -360,9 +360,9 @@ namespace LormeDor.iiko.Front.HT
             try
             {
                 work = false;
-                loopThread.Join();
                 _client.Shutdown(SocketShutdown.Both);
                 _client.Close();
+                loopThread.Join();
             }
             catch (Exception) { }
         }
