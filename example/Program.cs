@@ -10,16 +10,13 @@ namespace Example
         public static void Main(string[] args)
         {
             var controller = new Z5RController(IPAddress.Parse(args[1]));
-            var reader = new MFReader(args[0], code =>
+            KeyFoundHandler LetPass(string source) => code =>
             {
-                Console.WriteLine("reader: " + code);
+                Console.WriteLine(source + ": " + code);
                 controller.Pass();
-            });
-            controller.SubscribeOnKeyFound(code =>
-            {
-                Console.WriteLine("controller: " + code);
-                controller.Pass();
-            });
+            };
+            var reader = new MFReader(args[0], LetPass("reader"));
+            controller.SubscribeOnKeyFound(LetPass("controller"));
             Console.WriteLine("Press Enter to stop.");
             Console.ReadLine();
             reader.Dispose();
