@@ -15,10 +15,9 @@ namespace LormeDor.iiko.Front.HT
     public class MFReader : IDisposable
     {
         /// <summary>
-        /// This is static, so every MFReader shares it, and disposing any one of them ends all read
-        /// loops.
+        /// Each MFReader has its own, so disposing one ends only its own read loop.
         /// </summary>
-        public static bool alive = false;
+        public bool alive = false;
         
         private SerialPort _ser;
 
@@ -42,7 +41,7 @@ namespace LormeDor.iiko.Front.HT
         
         private void Init()
         {
-            // If the port fails to open, the error is swallowed and no read loop starts.
+            // If the port fails to open, the error reaches the caller and no read loop starts.
             try
             {
                 _ser.Open();
@@ -51,11 +50,11 @@ namespace LormeDor.iiko.Front.HT
             }
             catch (IOException)
             {
-                
+                throw;
             }
             catch (Exception)
             {
-                // ignored
+                throw;
             }
         }
         
@@ -104,10 +103,11 @@ namespace LormeDor.iiko.Front.HT
         public bool locked = true;
 
         /// <summary>
-        /// One Receive returns at most 1024 bytes, so a longer message arrives split, and a partial
-        /// object fails to deserialize inside the catch below.
+        /// One Receive returns at most 1024 bytes, so a longer message arrives split. A read that
+        /// leaves an object open is kept in pending and joined to the next read.
         /// </summary>
         private byte[] buffer = new byte[1024];
+        private string pending = "";
         JavaScriptSerializer _serializer = new JavaScriptSerializer();
         
         private delegate void EventRecievedHandler(CTRLEvents events);
@@ -187,6 +187,7 @@ namespace LormeDor.iiko.Front.HT
         {
             try
             {
+                _client.Disconnect(true);
                 _client.Connect(remoteIP);
             }
             catch (Exception)
@@ -200,23 +201,36 @@ namespace LormeDor.iiko.Front.HT
         {
             while (work)
             {
-                // One connect attempt is made. After that, work is false, so the thread ends once
-                // the inner loop exits.
+                // While the connection is down, a connect attempt is made once a second until
+                // Dispose. A message left open by the lost connection is dropped.
+                pending = "";
                 if (_client.Connected == false)
                 {
                     Connect();
-                    work = false;
+                    if (_client.Connected == false)
+                        Thread.Sleep(1000);
                 }
-                while (_client.Connected)
+                while (work && _client.Connected)
                 {
                     try
                     {
                         int recieved = _client.Receive(buffer);
+                        // The controller closed the connection; Disconnect lets the socket
+                        // connect again.
+                        if (recieved == 0)
+                        {
+                            _client.Disconnect(true);
+                            continue;
+                        }
                         string data = Encoding.ASCII.GetString(buffer, 0, recieved);
                         // Removes NULs and line breaks first, so "}\r\n{" between two objects
                         // still matches "}{" below.
                         data = data.Replace("\0", "");
                         data = Regex.Replace(data, @"\t|\n|\r", "");
+                        data = pending + data;
+                        pending = data.Count(c => c == '{') > data.Count(c => c == '}') ? data : "";
+                        if (pending != "")
+                            continue;
                         // Several objects in one read are split on "}{", which strips the braces
                         // at the joins. Pieces starting with '"' get their '{' back and pieces
                         // ending in ']' get their '}' back.
@@ -307,14 +321,18 @@ namespace LormeDor.iiko.Front.HT
         {
             // The wait grows from 30000 ms by 1000 ms per attempt and stops after the 60000 ms
             // wait. That is 31 attempts and about 1,395,000 ms (about 23 min) of sleep in total.
+            // It returns as soon as an attempt connects.
             int time = _client.ReceiveTimeout;
             while (_client.Connected == false)
             {
                 try
                 {
+                    _client.Disconnect(true);
                     _client.Connect(remoteIP);
                 }
                 catch { }
+                if (_client.Connected)
+                    break;
                 Thread.Sleep(time);
                 if (time == 60000)
                     break;
@@ -360,7 +378,8 @@ namespace LormeDor.iiko.Front.HT
             try
             {
                 work = false;
-                _client.Shutdown(SocketShutdown.Both);
+                if (_client.Connected)
+                    _client.Shutdown(SocketShutdown.Both);
                 _client.Close();
                 loopThread.Join();
             }

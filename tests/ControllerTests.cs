@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using LormeDor.iiko.Front.HT;
 using Xunit;
@@ -58,11 +59,37 @@ namespace Tests
             Assert.Equal("332211", Take(codes));
             Assert.Equal("776655", Take(codes));
 
+            var split = Event("key_found", "A1B2C3D4E5");
+            Send(split.Substring(0, 30));
+            Thread.Sleep(200);
+            Send(split.Substring(30));
+            Assert.Equal("D4C3B2A1", Take(codes));
+
             Send(Event("door_open", "11223344"));
             Send(Event("key_found", "ABC"));
             Send(Event("key_found", "0102030405"));
             Assert.Equal("04030201", Take(codes));
             Assert.Empty(codes);
+        }
+
+        [Fact]
+        public void ReconnectsAndHandsOnKeysAfterTheControllerWasDown()
+        {
+            var codes = new BlockingCollection<string>();
+            _controller.SubscribeOnKeyFound(code => codes.Add(code));
+            _listener.Stop();
+            _device.Close();
+            // The controller stays down through at least one connect attempt.
+            Thread.Sleep(1500);
+            _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            _listener.Start();
+            var accept = _listener.AcceptSocketAsync();
+            Assert.True(accept.Wait(5000), "no reconnect");
+            using (var device = accept.Result)
+            {
+                device.Send(Encoding.ASCII.GetBytes(Event("key_found", "AABBCCDDEE")));
+                Assert.Equal("DDCCBBAA", Take(codes));
+            }
         }
 
         [Fact]

@@ -26,6 +26,7 @@ namespace Tests
                 using (new MFReader(port, line => lines.Add(line)))
                 using (var far = new StreamWriter(new FileStream(card, FileMode.Open, FileAccess.Write)))
                 {
+                    new MFReader(port, _ => { }).Dispose();
                     far.Write("0A1B2C3D\n");
                     far.Flush();
                     far.Write("4E5F6A7B\n");
@@ -40,6 +41,13 @@ namespace Tests
                 socat.Kill();
                 Directory.Delete(dir, true);
             }
+        }
+
+        [Fact]
+        public void AFailedOpenReachesTheCaller()
+        {
+            var port = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Assert.Throws<IOException>(() => new MFReader(port, _ => { }));
         }
     }
 }
