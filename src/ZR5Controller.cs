@@ -325,12 +325,7 @@ namespace LormeDor.iiko.Front.HT
             int time = _client.ReceiveTimeout;
             while (_client.Connected == false)
             {
-                try
-                {
-                    _client.Disconnect(true);
-                    _client.Connect(remoteIP);
-                }
-                catch { }
+                Connect();
                 if (_client.Connected)
                     break;
                 Thread.Sleep(time);
