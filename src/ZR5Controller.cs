@@ -46,7 +46,7 @@ namespace LormeDor.iiko.Front.HT
             {
                 _ser.Open();
                 alive = true;
-                Task.Run(() => DoNigerWork());
+                Task.Run(() => ReadRoutine());
             }
             catch (IOException)
             {
@@ -58,7 +58,7 @@ namespace LormeDor.iiko.Front.HT
             }
         }
         
-        private void DoNigerWork()
+        private void ReadRoutine()
         {
             while (alive)
             {
