@@ -301,7 +301,7 @@ namespace LormeDor.iiko.Front.HT
             try
             {
                 byte[] msg = Encoding.ASCII.GetBytes(data);
-                int bytesSent = _client.Send(msg);
+                _client.Send(msg);
                 return true;
             }
             catch (SocketException)
