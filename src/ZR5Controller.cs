@@ -42,20 +42,9 @@ namespace LormeDor.iiko.Front.HT
         private void Init()
         {
             // If the port fails to open, the error reaches the caller and no read loop starts.
-            try
-            {
-                _ser.Open();
-                alive = true;
-                Task.Run(() => ReadRoutine());
-            }
-            catch (IOException)
-            {
-                throw;
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            _ser.Open();
+            alive = true;
+            Task.Run(() => ReadRoutine());
         }
         
         private void ReadRoutine()
